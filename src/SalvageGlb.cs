@@ -59,6 +59,7 @@ namespace SalvageStation
             // magic 'glTF' (0x46546C67), version, total length
             if(data == null || data.Length < 20)
             {
+                Logger.LogWarning("Salvage Station: '" + path + "' is not a GLB file (too short).");
                 return null;
             }
             uint magic = BitConverter.ToUInt32(data, 0);

@@ -55,6 +55,26 @@ namespace SalvageStation.Tests
 
         public static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
 
+        // A piece built in the world from its registered prefab.
+        public static GameObject Place(string prefab, Vector3 at)
+        {
+            return UnityEngine.Object.Instantiate(Prefab(prefab), at, Quaternion.identity);
+        }
+
+        public static Transform Find(GameObject root, string name)
+        {
+            return Array.Find(root.GetComponentsInChildren<Transform>(true), t => t.name == name);
+        }
+
+        // The world box of the enabled renderers under a root.
+        public static Bounds Measure(Component root)
+        {
+            Renderer[] renderers = Array.FindAll(root.GetComponentsInChildren<Renderer>(true), r => r.enabled);
+            Bounds box = renderers[0].bounds;
+            Array.ForEach(renderers, r => box.Encapsulate(r.bounds));
+            return box;
+        }
+
         public static PieceTable Hammer => Jotunn.Managers.PieceManager.Instance.GetPieceTable("Hammer");
 
         // Takes a prefab out of ZNetScene, or puts it back, as if the game had not loaded it yet.

@@ -48,6 +48,7 @@ public static class World
         workbench.AddComponent<CraftingStation>();
 
         GameObject incinerator = Prefab("piece_incinerator");
+        incinerator.layer = 10;
         Piece piece = Build(incinerator, "Incinerator", lit);
         piece.m_icon = new Sprite { name = "incinerator_icon" };
         piece.m_craftingStation = workbench.GetComponent<CraftingStation>();
