@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using SalvageStation;
@@ -74,6 +75,29 @@ namespace SalvageStation.Tests
             Array.ForEach(renderers, r => box.Encapsulate(r.bounds));
             return box;
         }
+
+        // Puts an item of the game's into a station's container.
+        public static void Fill(GameObject station, string item, int count, int quality = 1)
+        {
+            ItemDrop.ItemData data = ObjectDB.instance.m_items.Find(p => p.name == item).GetComponent<ItemDrop>().m_itemData.Clone();
+            data.m_stack = count;
+            data.m_quality = quality;
+            Assert.True(station.GetComponent<Container>().GetInventory().AddItem(data));
+        }
+
+        // The local player pulls the station's lever.
+        public static bool Pull(GameObject station)
+        {
+            return station.GetComponent<Incinerator>().m_incinerateSwitch.Interact(Player.m_localPlayer, false, false);
+        }
+
+        // The container's stacks as "Name xCount", in order.
+        public static string[] Contents(GameObject station)
+        {
+            return station.GetComponent<Container>().GetInventory().GetAllItems().Select(i => i.m_shared.m_name + " x" + i.m_stack).OrderBy(s => s, StringComparer.Ordinal).ToArray();
+        }
+
+        public static int Count(string text) => Log.Split('\n').Count(l => l.Contains(text));
 
         public static PieceTable Hammer => Jotunn.Managers.PieceManager.Instance.GetPieceTable("Hammer");
 

@@ -69,6 +69,7 @@ namespace SalvageStation.Tests
             {
                 incinerator = ZNetScene.instance.GetPrefab("piece_incinerator");
                 Harness.SetInScene(incinerator, false);
+                Harness.Hammer.m_pieces.Add(new GameObject("piece_salvagestation"));
             });
             Engine.Step(60);
             Assert.Contains("piece_incinerator was not in ZNetScene. Retrying.", Harness.Log);
@@ -81,7 +82,7 @@ namespace SalvageStation.Tests
             GameObject station = Harness.Prefab("piece_salvagestation");
             Assert.NotNull(station);
 
-            // Later events and frames leave one station in the table and in ZNetScene.
+            // An entry of the same name already counts as present; later frames add nothing.
             Engine.Step(200);
             Assert.Single(Harness.Hammer.m_pieces, p => p.name == "piece_salvagestation");
             Assert.Single(ZNetScene.instance.m_prefabs, p => p.name == "piece_salvagestation");
