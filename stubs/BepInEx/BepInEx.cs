@@ -12,14 +12,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -27,10 +23,7 @@ namespace BepInEx
     {
         public BepInDependency(string DependencyGUID)
         {
-            this.DependencyGUID = DependencyGUID;
         }
-
-        public string DependencyGUID { get; }
     }
 
     public class PluginInfo

@@ -57,12 +57,10 @@ namespace Jotunn.Entities
         public CustomPiece(GameObject piecePrefab, bool fixReference, Configs.PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            FixReference = fixReference;
             Config = pieceConfig;
         }
 
         public GameObject PiecePrefab { get; }
-        public bool FixReference { get; }
         public Configs.PieceConfig Config { get; }
     }
 }
