@@ -16,10 +16,11 @@ Player player = new GameObject("Player").AddComponent<Player>();
 Player.m_localPlayer = player;
 
 PieceTable hammer = Jotunn.Managers.PieceManager.Instance.GetPieceTable("Hammer");
-GameObject station = ZNetScene.instance.GetPrefab(SalvageStationPrefab.PrefabName);
+GameObject station = null;
 for (int frame = 0; frame < 500 && !(hammer.m_pieces.Contains(station) && player.IsRecipeKnown(SalvageStationPrefab.DisplayName)); frame++)
 {
     Engine.Step();
+    station = ZNetScene.instance.GetPrefab(SalvageStationPrefab.PrefabName);
 }
 Console.WriteLine("Hammer table: " + string.Join(", ", hammer.m_pieces.ConvertAll(p => p.name)));
 
