@@ -57,11 +57,9 @@ namespace Jotunn.Entities
         public CustomPiece(GameObject piecePrefab, bool fixReference, Configs.PieceConfig pieceConfig)
         {
             PiecePrefab = piecePrefab;
-            Config = pieceConfig;
         }
 
         public GameObject PiecePrefab { get; }
-        public Configs.PieceConfig Config { get; }
     }
 }
 

@@ -78,7 +78,7 @@ namespace UnityEngine
             {
                 found.AddRange(m_components.OfType<T>());
             }
-            foreach (Transform child in transform.m_children.ToList())
+            foreach (Transform child in transform.m_children)
             {
                 child.gameObject.Collect(found, includeInactive);
             }

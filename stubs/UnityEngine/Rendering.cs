@@ -217,8 +217,6 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        internal byte[] m_pixels;
-
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
@@ -245,7 +243,6 @@ namespace UnityEngine
                 ImageResult image = ImageResult.FromMemory(data, ColorComponents.RedGreenBlueAlpha);
                 tex.width = image.Width;
                 tex.height = image.Height;
-                tex.m_pixels = image.Data;
                 return true;
             }
             catch (Exception)

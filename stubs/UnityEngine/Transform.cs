@@ -21,11 +21,7 @@ namespace UnityEngine
 
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get { return m_parent; }
-            set { SetParent(value); }
-        }
+        public Transform parent => m_parent;
 
         public Vector3 position
         {
