@@ -40,7 +40,11 @@ foreach (string arg in args)
     ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
     item.m_stack = parts.Length > 1 ? int.Parse(parts[1]) : 1;
     item.m_quality = parts.Length > 2 ? int.Parse(parts[2]) : 1;
-    inventory.AddItem(item);
+    if (!inventory.AddItem(item))
+    {
+        Console.WriteLine("No room for " + item.m_shared.m_name + " x" + item.m_stack + ", skipped.");
+        continue;
+    }
     Console.WriteLine("Put in " + item.m_shared.m_name + " x" + item.m_stack + " (quality " + item.m_quality + ").");
 }
 

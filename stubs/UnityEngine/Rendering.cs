@@ -169,7 +169,6 @@ namespace UnityEngine
         private readonly Dictionary<string, float> m_floats = new Dictionary<string, float>();
         private readonly Dictionary<string, Color> m_colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, Texture2D> m_textures = new Dictionary<string, Texture2D>();
-        private readonly HashSet<string> m_keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -184,7 +183,6 @@ namespace UnityEngine
             m_floats = new Dictionary<string, float>(source.m_floats);
             m_colors = new Dictionary<string, Color>(source.m_colors);
             m_textures = new Dictionary<string, Texture2D>(source.m_textures);
-            m_keywords = new HashSet<string>(source.m_keywords);
         }
 
         public Shader shader { get; set; }
@@ -210,9 +208,11 @@ namespace UnityEngine
         public Color GetColor(string name) => m_colors.TryGetValue(name, out Color value) ? value : Color.white;
         public void SetTexture(string name, Texture2D value) => m_textures[name] = value;
         public Texture2D GetTexture(string name) => m_textures.TryGetValue(name, out Texture2D value) ? value : null;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
+
+        // Nothing turns a keyword on, so there is none to turn off.
+        public void DisableKeyword(string keyword)
+        {
+        }
     }
 
     public class Texture2D : Object
