@@ -51,12 +51,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string m_sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            m_sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Log("Info   ", data);
         public void LogWarning(object data) => Log("Warning", data);
@@ -64,7 +64,7 @@ namespace BepInEx.Logging
 
         private void Log(string level, object data)
         {
-            Console.WriteLine("[" + level + ":" + SourceName + "] " + data);
+            Console.WriteLine("[" + level + ":" + m_sourceName + "] " + data);
         }
     }
 }

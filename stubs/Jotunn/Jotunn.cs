@@ -56,10 +56,7 @@ namespace Jotunn.Entities
     {
         public CustomPiece(GameObject piecePrefab, bool fixReference, Configs.PieceConfig pieceConfig)
         {
-            PiecePrefab = piecePrefab;
         }
-
-        public GameObject PiecePrefab { get; }
     }
 }
 
@@ -100,7 +97,6 @@ namespace Jotunn.Managers
 
     public class PieceManager
     {
-        private readonly List<CustomPiece> m_pieces = new List<CustomPiece>();
         private readonly Dictionary<string, Piece.PieceCategory> m_categories = new Dictionary<string, Piece.PieceCategory>();
 
         public static PieceManager Instance { get; } = new PieceManager();
@@ -141,9 +137,9 @@ namespace Jotunn.Managers
             return category;
         }
 
+        // The plug-in puts its piece in the Hammer's table itself, so nothing here reads it back.
         public void AddPiece(CustomPiece customPiece)
         {
-            m_pieces.Add(customPiece);
         }
 
         public void RegisterPieceInPieceTable(GameObject prefab, string pieceTable, string category = null)
