@@ -265,16 +265,6 @@ namespace SalvageStation
                             unityMesh.vertices = ReadVec3Accessor(accessors[prim.attributes.POSITION], bufferViews, binData);
                         }
 
-                        // Read normals
-                        if(prim.attributes != null && prim.attributes.NORMAL >= 0 && prim.attributes.NORMAL < accessors.Length)
-                        {
-                            unityMesh.normals = ReadVec3Accessor(accessors[prim.attributes.NORMAL], bufferViews, binData);
-                        }
-                        else
-                        {
-                            unityMesh.RecalculateNormals();
-                        }
-
                         // Read UVs
                         if(prim.attributes != null && prim.attributes.TEXCOORD_0 >= 0 && prim.attributes.TEXCOORD_0 < accessors.Length)
                         {
@@ -296,6 +286,16 @@ namespace SalvageStation
                                 }
                                 unityMesh.triangles = idxs;
                             }
+                        }
+
+                        // Read normals last: RecalculateNormals needs the triangles.
+                        if(prim.attributes != null && prim.attributes.NORMAL >= 0 && prim.attributes.NORMAL < accessors.Length)
+                        {
+                            unityMesh.normals = ReadVec3Accessor(accessors[prim.attributes.NORMAL], bufferViews, binData);
+                        }
+                        else
+                        {
+                            unityMesh.RecalculateNormals();
                         }
 
                         // Add vertex colors (white) so the shader is happy
@@ -375,10 +375,14 @@ namespace SalvageStation
 
                         // Parent mesh if any
                         GameObject meshGo;
-                        // Each mesh object exists only once. If several nodes reference the same
-                        // mesh, it ends up under the last of those nodes processed.
+                        // The first node that references a mesh takes its object. Later nodes that
+                        // reference the same mesh get a copy, which shares the mesh and materials.
                         if(node.mesh >= 0 && node.mesh < meshes.Length && meshGameObjects.TryGetValue(node.mesh, out meshGo))
                         {
+                            if(meshGo.transform.parent != root.transform)
+                            {
+                                meshGo = UnityEngine.Object.Instantiate(meshGo);
+                            }
                             meshGo.transform.SetParent(go.transform, false);
                         }
 
