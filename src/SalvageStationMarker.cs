@@ -394,10 +394,10 @@ namespace SalvageStation
             }
 
             DropPrefab(ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item.m_shared) : null,
-                item.m_stack, item.m_quality > 0 ? item.m_quality : 1, dropAt);
+                item.m_stack, item.m_quality > 0 ? item.m_quality : 1, dropAt, item);
         }
 
-        private static void DropPrefab(GameObject prefab, int stack, int quality, Vector3 dropAt)
+        private static void DropPrefab(GameObject prefab, int stack, int quality, Vector3 dropAt, ItemDrop.ItemData data = null)
         {
             if (prefab == null || stack <= 0)
             {
@@ -412,8 +412,15 @@ namespace SalvageStation
             ItemDrop drop = instance.GetComponent<ItemDrop>();
             if (drop != null && drop.m_itemData != null)
             {
+                // An item given back keeps its own data rather than the prefab's.
+                if (data != null)
+                {
+                    drop.m_itemData = data;
+                }
                 drop.m_itemData.m_stack = stack;
                 drop.m_itemData.m_quality = quality;
+                // Saved to the network record, so other clients and a reload see the same stack.
+                drop.Save();
             }
         }
 

@@ -165,6 +165,7 @@ namespace SalvageStation.Tests
 
             ItemDrop dropped = Assert.Single(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
             Assert.Equal(("TrophyBoar", 20), (dropped.m_itemData.m_shared.m_name, dropped.m_itemData.m_stack));
+            Assert.Equal(20, dropped.GetComponent<ZNetView>().GetZDO().GetInt("stack"));
             Vector3 ahead = new Vector3(0f, 0.35f, 3.4f);
             Assert.True(Vector3.Distance(ahead, dropped.transform.position) <= 0.25f);
             Assert.Equal(ahead.y, dropped.transform.position.y, 3);

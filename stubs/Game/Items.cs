@@ -8,6 +8,17 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
+    // Writes the item's stack and quality to its object's network record.
+    public void Save()
+    {
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview != null && nview.IsOwner())
+        {
+            nview.GetZDO().Set("stack", m_itemData.m_stack);
+            nview.GetZDO().Set("quality", m_itemData.m_quality);
+        }
+    }
+
     [Serializable]
     public class ItemData
     {

@@ -1,6 +1,6 @@
 // Stand-in for the game's networking: ZNetScene, which holds the prefabs by name, and ZNetView,
-// an object's RPCs. There is one machine here, so an RPC calls the handlers registered on this
-// object at once, with this peer's id as the sender.
+// an object's RPCs and its network record (ZDO). There is one machine here, so an RPC calls the
+// handlers registered on this object at once, with this peer's id as the sender.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -64,6 +64,7 @@ public class ZNetView : MonoBehaviour
     private const long LocalPeer = 1L;
 
     private readonly Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
+    private readonly ZDO m_zdo = new ZDO();
     private long m_owner;
 
     private void Awake()
@@ -72,6 +73,9 @@ public class ZNetView : MonoBehaviour
     }
 
     public bool IsOwner() => m_owner == LocalPeer;
+
+    // The object's network record, which other machines and a reload read.
+    public ZDO GetZDO() => m_zdo;
 
     public void ClaimOwnership()
     {
@@ -98,4 +102,13 @@ public class ZNetView : MonoBehaviour
             f.DynamicInvoke(args);
         }
     }
+}
+
+public class ZDO
+{
+    private readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
+
+    public void Set(string name, int value) => m_ints[name] = value;
+
+    public int GetInt(string name, int defaultValue = 0) => m_ints.TryGetValue(name, out int value) ? value : defaultValue;
 }

@@ -98,6 +98,7 @@ public static class World
     {
         GameObject prefab = Prefab(name);
         s_items.Add(prefab);
+        prefab.AddComponent<ZNetView>();
         ItemDrop drop = prefab.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = name;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
