@@ -110,5 +110,5 @@ public class ZDO
 
     public void Set(string name, int value) => m_ints[name] = value;
 
-    public int GetInt(string name, int defaultValue = 0) => m_ints.TryGetValue(name, out int value) ? value : defaultValue;
+    public int GetInt(string name) => m_ints.TryGetValue(name, out int value) ? value : 0;
 }
