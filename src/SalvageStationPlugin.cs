@@ -96,6 +96,14 @@ namespace SalvageStation
                 return;
             }
 
+            // Leaving the world clears both flags, so the next world loaded is caught up and the
+            // next character is taught the piece.
+            if (Player.m_localPlayer == null)
+            {
+                _liveSwept = false;
+                _known = false;
+            }
+
             // Once a world is loaded, catch up the stations that are already placed in it.
             if (!_liveSwept && Player.m_localPlayer != null)
             {

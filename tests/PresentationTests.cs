@@ -92,6 +92,15 @@ namespace SalvageStation.Tests
             Assert.Null(Harness.Find(plain, "SalvageModel"));
             Assert.Single(styled.GetComponentsInChildren<Transform>(true), t => t.name == "SalvageModel");
             Assert.Single(Harness.Log.Split('\n'), l => l.Contains("updated an already placed station"));
+
+            // The player leaves, and the next world loaded is caught up too.
+            UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+            Engine.Step();
+            GameObject next = Harness.Place("piece_incinerator", new Vector3(9f, 0f, 0f));
+            next.name = "piece_salvagestation(Clone)";
+            Harness.SpawnPlayer();
+            Engine.Step(3);
+            Assert.Equal(9f, Harness.Measure(Harness.Find(next, "SalvageModel")).center.x, 2);
         }
 
         [Fact]

@@ -59,6 +59,13 @@ namespace SalvageStation.Tests
             Engine.Step(80);
             Assert.True(player.IsRecipeKnown("Salvage Station"));
             Assert.Contains("unlocked in the Hammer menu", Harness.Log);
+
+            // A different character loaded after logging out learns it too.
+            UnityEngine.Object.Destroy(player.gameObject);
+            Engine.Step();
+            Player next = Harness.SpawnPlayer();
+            Engine.Step(80);
+            Assert.True(next.IsRecipeKnown("Salvage Station"));
         }
 
         [Fact]
