@@ -120,7 +120,7 @@ namespace SalvageStation
 
         /// <summary>
         /// Builds the whole object tree under a new "SalvageModel" root. Any exception while
-        /// building is logged and turns the result into null.
+        /// building is logged, destroys the root and turns the result into null.
         /// </summary>
         private static GameObject ParseGLTF(string json, byte[] binData, Material template)
         {
@@ -142,6 +142,7 @@ namespace SalvageStation
                 if(gltf == null)
                 {
                     Logger.LogWarning("Salvage Station: failed to parse GLTF JSON.");
+                    UnityEngine.Object.Destroy(root);
                     return null;
                 }
 
@@ -478,6 +479,7 @@ namespace SalvageStation
             catch(Exception e)
             {
                 Logger.LogError("Salvage Station: error parsing GLTF: " + e.ToString());
+                UnityEngine.Object.Destroy(root);
                 return null;
             }
         }
