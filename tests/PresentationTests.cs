@@ -193,8 +193,8 @@ namespace SalvageStation.Tests
             // uses a mesh shows it.
             string shared = @"{""nodes"":[{""name"":""a"",""mesh"":0},{""name"":""b"",""mesh"":0}],
                 ""meshes"":[{""primitives"":[{""attributes"":{""POSITION"":0},""indices"":1}]}],
-                ""accessors"":[{""bufferView"":0,""count"":3,""componentType"":5126},{""bufferView"":3,""count"":3,""componentType"":5123}],
-                ""bufferViews"":[{""byteOffset"":0,""byteLength"":36},{""byteOffset"":36,""byteLength"":36},{""byteOffset"":72,""byteLength"":24},{""byteOffset"":96,""byteLength"":6}]}";
+                ""accessors"":[{""bufferView"":0,""count"":3,""componentType"":5126},{""bufferView"":1,""count"":3,""componentType"":5123}],
+                ""bufferViews"":[{""byteOffset"":0,""byteLength"":36},{""byteOffset"":96,""byteLength"":6}]}";
             GameObject twice = LoadBytes(Glb(shared, bin));
             Mesh a = Harness.Find(twice, "a").GetComponentInChildren<MeshFilter>().sharedMesh;
             Near(new Vector3(0.9486833f, 0f, 0.3162278f), a.normals[1]);
