@@ -195,7 +195,6 @@ namespace SalvageStation
                 buildingMeshes[i].enabled = false;
             }
             TryAttachModel(prefab, pluginDirectory, lit, ins, log);
-            return;
         }
 
         /// <summary>
@@ -205,12 +204,12 @@ namespace SalvageStation
         {
             // A null directory becomes an empty string, so the file is looked for by its bare
             // name.
-            string next = Path.Combine(pluginDirectory ?? "", "sal.glb");
-            if (!File.Exists(next))
+            string modelPath = Path.Combine(pluginDirectory ?? "", "sal.glb");
+            if (!File.Exists(modelPath))
             {
-                next = @"C:\Users\modder\Documents\MyMods\SalvageStation\sal.glb";
+                modelPath = @"C:\Users\modder\Documents\MyMods\SalvageStation\sal.glb";
             }
-            if (!File.Exists(next))
+            if (!File.Exists(modelPath))
             {
                 log.LogWarning("Salvage Station: sal.glb was not next to the plugin. The lever model is missing.");
                 return;
@@ -219,7 +218,7 @@ namespace SalvageStation
             {
                 log.LogInfo("Salvage Station: model shader '" + lit.shader.name + "'.");
             }
-            GameObject model = SalvageGlb.Load(next, lit);
+            GameObject model = SalvageGlb.Load(modelPath, lit);
             if (model == null)
             {
                 log.LogWarning("Salvage Station: sal.glb did not load.");
@@ -228,11 +227,10 @@ namespace SalvageStation
             model.name = "SalvageModel";
             model.transform.SetParent(prefab.transform, false);
             // The model takes the piece's layer.
-            int ponmiLayer = prefab.layer;
             Transform[] layered = model.GetComponentsInChildren<Transform>(true);
             for (int i = 0; i < layered.Length; i++)
             {
-                layered[i].gameObject.layer = ponmiLayer;
+                layered[i].gameObject.layer = prefab.layer;
             }
             PlaceModel(model, log);
             AttachSmoke(prefab, model, log);
@@ -446,10 +444,10 @@ namespace SalvageStation
             }
             // The smoke sits at the top centre of the model's measured box. With no measurable
             // renderers, it keeps the position it got from Instantiate.
-            Bounds foot = MeasureRenderers(model);
-            if (foot.size.sqrMagnitude > 0.0001f)
+            Bounds modelBounds = MeasureRenderers(model);
+            if (modelBounds.size.sqrMagnitude > 0.0001f)
             {
-                clone.transform.position = new Vector3(foot.center.x, foot.max.y, foot.center.z);
+                clone.transform.position = new Vector3(modelBounds.center.x, modelBounds.max.y, modelBounds.center.z);
             }
             // The clone is left inactive; it shows nothing until something activates it.
             clone.SetActive(false);
