@@ -165,7 +165,7 @@ namespace SalvageStation
                     return;
                 }
 
-                GameObject clone = PrefabManager.Instance.CreateClonedPrefab("piece_salvagestation", incinerator);
+                GameObject clone = PrefabManager.Instance.CreateClonedPrefab(SalvageStationPrefab.PrefabName, incinerator);
                 if (clone == null)
                 {
                     Logger.LogWarning("Salvage Station: failed to clone piece_incinerator. Retrying.");
@@ -192,10 +192,10 @@ namespace SalvageStation
 
             // Tries Jotunn's registry first and ZNetScene second. Either source yields the same
             // clone.
-            GameObject piece = PrefabManager.Instance.GetPrefab("piece_salvagestation");
+            GameObject piece = PrefabManager.Instance.GetPrefab(SalvageStationPrefab.PrefabName);
             if (piece == null)
             {
-                piece = ZNetScene.instance.GetPrefab("piece_salvagestation");
+                piece = ZNetScene.instance.GetPrefab(SalvageStationPrefab.PrefabName);
             }
             if (piece == null)
             {
@@ -211,7 +211,7 @@ namespace SalvageStation
                     PieceConfig config = new PieceConfig
                     {
                         Name = PluginName,
-                        Description = "Pull the lever to recover the materials that went into the items inside.",
+                        Description = SalvageStationPrefab.Description,
                         PieceTable = "Hammer",
                         Category = "ELVOTIA",
                         Enabled = true
@@ -263,10 +263,10 @@ namespace SalvageStation
         // local player.
         private bool UnlockForLocalPlayer()
         {
-            GameObject prefab = PrefabManager.Instance.GetPrefab("piece_salvagestation");
+            GameObject prefab = PrefabManager.Instance.GetPrefab(SalvageStationPrefab.PrefabName);
             if (prefab == null)
             {
-                prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("piece_salvagestation") : null;
+                prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(SalvageStationPrefab.PrefabName) : null;
             }
             Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
             if (piece == null || Player.m_localPlayer == null)
