@@ -71,7 +71,7 @@ namespace SalvageStation
             uint version = BitConverter.ToUInt32(data, 4);
             Logger.LogInfo("Salvage Station: GLB version " + version + ", total length " + data.Length);
 
-            // --- 2. PARSE CHUNKS ---
+            // --- PARSE CHUNKS ---
             int pos = 12;
             string jsonStr = null;
             byte[] binData = null;
@@ -124,7 +124,7 @@ namespace SalvageStation
         /// </summary>
         private static GameObject ParseGLTF(string json, byte[] binData, Material template)
         {
-            // --- 3. DESERIALIZE GLTF ---
+            // --- DESERIALIZE GLTF ---
             GameObject root = new GameObject("SalvageModel");
             GLTFRoot gltf;
             GLTFAccessor[] accessors;
@@ -447,7 +447,7 @@ namespace SalvageStation
                 }
 
                 // ==========================================
-                // DIAG: print renderer/material/bounds summary
+                // LOG A RENDERER, MATERIAL AND BOUNDS SUMMARY
                 // ==========================================
                 int totalMats = 0;
                 // With one material per renderer, the material count equals the number of built
